@@ -67,13 +67,13 @@ namespace minevia
             stdin.Read(bytes, 0, 4);
             length = System.BitConverter.ToInt32(bytes, 0);
 
-            string input = string.Empty;
+            byte[] input = new byte[length];
             for (int i = 0; i < length; i++)
             {
-                input += (char)stdin.ReadByte();
+                input[i] = (byte)stdin.ReadByte();
             }
 
-            return input;
+            return Encoding.UTF8.GetString(input);
         }
     }
 }
